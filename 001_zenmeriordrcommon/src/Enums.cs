@@ -39,7 +39,8 @@ namespace zenmerio.rdr.common
     {
         Unknown,
         VMware,
-        HyperV
+        HyperV,
+        WindowsAgent
     }
 
     /// <summary>
@@ -91,9 +92,9 @@ namespace zenmerio.rdr.common
 
     public enum ServiceProfileFrequency
     {
-        Minute = 0,
-        Hour = 1,
-        Day = 2,
-        Month = 3,
+        MINUTE = 0,
+        HOUR = 1,
+        DAY = 2,
+        MONTH = 3,
     }
 }

@@ -187,11 +187,11 @@ namespace zenmerio.rdr.common
                     process.Kill();
                     output.Append("----- Client Messages -----");
                     output.Append(string.Format("runcmd_timeout: The operation has timeout after {0} seconds.", timeoutsec));
-                    if (process_command.Contains("poweron"))
+                    if (process_args.Contains("poweron"))
                     {
                         output.Append("PowerOn timeout. Check that VM is reporting Heartbeat as OK");
                     }
-                    else if (process_command.Contains("apptest"))
+                    else if (process_args.Contains("apptest"))
                     {
                         output.Append("Execute Script timeout, check VM has Hyper-v Guest Service Interface enabled and is reporting as OK");
                     }

@@ -31,7 +31,7 @@ namespace zenmerio.rdr.ueb.dtos
                     // Case-insensitive substring test, e.g. "VMware VM" -> Vmware; any other
                     // non-empty type, e.g. "Linux", becomes WindowsAgent.
                     if (Asset_type.ToLower().Contains("vmware"))
-                        return ServerType.Vmware;
+                        return ServerType.VMware;
                     else
                         return ServerType.WindowsAgent;
                 }
