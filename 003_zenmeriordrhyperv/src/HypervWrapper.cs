@@ -83,7 +83,7 @@ namespace zenmerio.rdr.hyperv
         public void StorageMove(string vmid, string storagepath)
         {
             storagepath = storagepath + @"\Zenmerio_Failover\" + vmid;
-            string arg = $"--wincmd {_ip} RunCScript.bat rdr_hyperv.ps1 --vmid {vmid} --storagepath {storagepath} --cmd movestorage";
+            string arg = $"--wincmd {_ip} RunCScript.bat rdr_hyperv.ps1 --vmid {vmid} --storagepath \"{storagepath}\" --cmd movestorage";
             string result = Helper.RunCmd(_path, arg);
             result = FinalResult(result);
 
