@@ -502,7 +502,7 @@ namespace zenmerio.rdr.vmware
 
             // The snapshot must be in this VM's own tree. Finding it by id alone would also accept
             // another VM's snapshot.
-            if(CheckSnapshotById(vm.Snapshot.RootSnapshotList, snapshotMoref) == null) {
+            if(CheckSnapshotById(vm.Snapshot?.RootSnapshotList, snapshotMoref) == null) {
                 throw new Exception(string.Format(Resources.Messages.exceptionSnapshotOwner, vm.Name));
             }
 
