@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using Xunit;
 using zenmerio.rdr.common;
 
@@ -126,13 +125,6 @@ namespace zenmerio.rdr.tests
         public void GetFullMessageWalksTheChain()
         {
             Assert.Equal("A --> B --> C", new Exception("A", new Exception("B", new Exception("C"))).GetFullMessage());
-        }
-
-        [Fact]
-        public void RdrExceptionStatus()
-        {
-            Assert.Equal(HttpStatusCode.InternalServerError, new RDRException("x").HttpStatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, new RDRException("x", HttpStatusCode.NotFound).HttpStatusCode);
         }
     }
 

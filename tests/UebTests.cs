@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Xunit;
 using zenmerio.rdr.common;
 using zenmerio.rdr.ueb;
@@ -137,6 +138,11 @@ namespace zenmerio.rdr.tests
                 ueb.StopIR(6, (short)UebWrapper.IRType.vm_backup, true, "Hyper-V", 30);
                 Assert.Empty(ueb.GetActiveIR().vm_ir);
                 Assert.Empty(ueb.GetActiveIR().hv_ir);
+
+                var failed = Assert.Throws<RDRException>(() => ueb.StartIR_Vim("127.0.0.1", 7, "301", "esx01", "x", "ds1", "pool1", false, 30));
+                Assert.Equal("Not enough space on datastore ds1", failed.Message);
+                Assert.Equal(HttpStatusCode.InternalServerError, failed.HttpStatusCode);
+                ueb.StopIR(7, (short)UebWrapper.IRType.vm_backup, true, "VMware", 30);
 
                 Assert.Equal("Backup 555 not found", Assert.Throws<Exception>(() => ueb.StartIR_Vim("127.0.0.1", 5, "555", "esx01", "x", "ds1", "pool1", false, 30)).Message);
                 Assert.Equal("No instant recovery for instance 5", Assert.Throws<Exception>(() => ueb.StopIR(5, (short)UebWrapper.IRType.vm_backup, true, "VMware", 30)).Message);

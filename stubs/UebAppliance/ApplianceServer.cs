@@ -203,11 +203,11 @@ namespace zenmerio.stubs.ueb
                 ["type"] = vmware ? "VMware" : "Hyper-V",
                 ["vm_name"] = target["name"],
                 ["server_name"] = target["host"],
-                ["status"] = "available",
+                ["status"] = backup["ir_error"] == null ? "available" : "error",
                 ["mode"] = "audit",
                 ["created"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                 ["duration"] = "0",
-                ["comment"] = "",
+                ["comment"] = backup["ir_error"] ?? "",
                 ["moref"] = vmware ? "vm-" + Interlocked.Increment(ref _next) : Guid.NewGuid().ToString()
             });
             return new JObject { ["id"] = instanceId };
