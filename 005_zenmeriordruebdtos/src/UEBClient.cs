@@ -28,7 +28,7 @@ namespace zenmerio.rdr.ueb.dtos
                 // Null or empty Asset_type gives Unknown, e.g. "" -> Unknown.
                 if (!string.IsNullOrEmpty(Asset_type))
                 {
-                    // Case-insensitive substring test, e.g. "VMware VM" -> Vmware; any other
+                    // Case-insensitive substring test, e.g. "VMware VM" -> VMware; any other
                     // non-empty type, e.g. "Linux", becomes WindowsAgent.
                     if (Asset_type.ToLower().Contains("vmware"))
                         return ServerType.VMware;
