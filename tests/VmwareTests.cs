@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -216,7 +217,7 @@ namespace zenmerio.rdr.tests
             Assert.Empty(winpe.Snapshots);
         }
 
-        private static System.Collections.Generic.IEnumerable<SnapshotState> Flatten(System.Collections.Generic.IEnumerable<SnapshotState> tree)
+        private static IEnumerable<SnapshotState> Flatten(IEnumerable<SnapshotState> tree)
         {
             return tree.SelectMany(s => new[] { s }.Concat(Flatten(s.Children)));
         }

@@ -133,7 +133,7 @@ namespace zenmerio.stubs.ueb
             if (method == "PUT" && (m = Regex.Match(path, @"^/api/virtual_clients/audit/(start|stop)/(\d+)$")).Success)
                 return WirAudit(m.Groups[1].Value == "start", m.Groups[2].Value);
             if (method == "GET" && path == "/api/replicas")
-                return Systems("replicas", new JArray(_state["replicas"].Select(r => WithoutPoints((JObject)r))));
+                return Systems("replicas", new JArray(_state["replicas"].Select(r => Without((JObject)r, "recovery_points"))));
             if (method == "GET" && (m = Regex.Match(path, @"^/api/replicas/(\d+)/recovery_points$")).Success)
                 return new JObject { ["recovery_points"] = Find("replicas", "replica_id", m.Groups[1].Value, "Replica")["recovery_points"], ["timestamp"] = Now() };
             if (method == "PUT" && (m = Regex.Match(path, @"^/api/replicas/audit/(start|stop)/(\d+)$")).Success)
@@ -249,7 +249,7 @@ namespace zenmerio.stubs.ueb
             JObject system = NewSystem();
             system["vm_ir"] = IrList("vm_ir");
             system["hv_ir"] = IrList("hv_ir");
-            system["wir"] = new JArray(_state["wir"].Select(w => WithoutHistory((JObject)w)));
+            system["wir"] = new JArray(_state["wir"].Select(w => Without((JObject)w, "backup_history")));
             return new JObject { ["data"] = new JArray(system), ["timestamp"] = Now() };
         }
 
@@ -272,17 +272,10 @@ namespace zenmerio.stubs.ueb
             return new JObject { ["system_id"] = 1, ["system_name"] = _state["hostname"]["name"] };
         }
 
-        private static JObject WithoutPoints(JObject replica)
+        private static JObject Without(JObject item, string key)
         {
-            var copy = (JObject)replica.DeepClone();
-            copy.Remove("recovery_points");
-            return copy;
-        }
-
-        private static JObject WithoutHistory(JObject wir)
-        {
-            var copy = (JObject)wir.DeepClone();
-            copy.Remove("backup_history");
+            var copy = (JObject)item.DeepClone();
+            copy.Remove(key);
             return copy;
         }
 

@@ -101,7 +101,7 @@ namespace VMware.Vim
         internal TaskInfo Task(string id)
         {
             lock (this)
-                return _tasks.ContainsKey(id) ? _tasks[id] : null;
+                return _tasks.TryGetValue(id, out TaskInfo info) ? info : null;
         }
 
         // Power, rename, destroy and reconfigure.
@@ -202,7 +202,7 @@ namespace VMware.Vim
                 CreateTime = _clock,
                 Saved = vm.Copy()
             };
-            SnapshotState current = Locate(vm, vm.CurrentSnapshot, out _, out _);
+            SnapshotState current = Locate(vm.Snapshots, vm.CurrentSnapshot, out _, out _);
             (current == null ? vm.Snapshots : current.Children).Add(snapshot);
             vm.CurrentSnapshot = snapshot.Moref;
             return new ManagedObjectReference("VirtualMachineSnapshot", snapshot.Moref);
@@ -212,7 +212,7 @@ namespace VMware.Vim
         {
             foreach (VmState vm in State.Vms)
             {
-                SnapshotState found = Locate(vm, moref, out _, out _);
+                SnapshotState found = Locate(vm.Snapshots, moref, out _, out _);
                 if (found != null)
                 {
                     owner = vm;
@@ -223,10 +223,10 @@ namespace VMware.Vim
             return null;
         }
 
-        internal static SnapshotState Locate(VmState vm, string moref, out List<SnapshotState> siblings, out SnapshotState parent)
+        internal static SnapshotState Locate(List<SnapshotState> roots, string moref, out List<SnapshotState> siblings, out SnapshotState parent)
         {
             var pending = new Stack<Tuple<List<SnapshotState>, SnapshotState>>();
-            pending.Push(Tuple.Create(vm.Snapshots, (SnapshotState)null));
+            pending.Push(Tuple.Create(roots, (SnapshotState)null));
             while (pending.Count > 0)
             {
                 var level = pending.Pop();
@@ -250,13 +250,13 @@ namespace VMware.Vim
         {
             List<SnapshotState> siblings;
             SnapshotState parent;
-            SnapshotState snapshot = Locate(vm, moref, out siblings, out parent);
+            SnapshotState snapshot = Locate(vm.Snapshots, moref, out siblings, out parent);
             int index = siblings.IndexOf(snapshot);
             siblings.RemoveAt(index);
             if (!removeChildren)
                 siblings.InsertRange(index, snapshot.Children);
             bool currentGone = vm.CurrentSnapshot == moref
-                || (removeChildren && Locate(new VmState { Snapshots = snapshot.Children }, vm.CurrentSnapshot, out _, out _) != null);
+                || (removeChildren && Locate(snapshot.Children, vm.CurrentSnapshot, out _, out _) != null);
             if (currentGone)
                 vm.CurrentSnapshot = parent == null ? null : parent.Moref;
         }
@@ -265,7 +265,7 @@ namespace VMware.Vim
         {
             if (moref == null)
                 throw Fault(new MethodFault(), "The virtual machine has no current snapshot.");
-            SnapshotState snapshot = Locate(vm, moref, out _, out _);
+            SnapshotState snapshot = Locate(vm.Snapshots, moref, out _, out _);
             vm.Restore(snapshot.Saved);
             vm.CurrentSnapshot = moref;
         }

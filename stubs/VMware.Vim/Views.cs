@@ -82,6 +82,7 @@ namespace VMware.Vim
             string id = moRef.Value;
             switch (moRef.Type)
             {
+                case "Datacenter": return id == "datacenter-1" ? new Datacenter() : null;
                 case "VirtualMachine": return state.Vms.Any(v => v.Moref == id) ? new VirtualMachine() : null;
                 case "HostSystem": return state.Hosts.Any(h => h.Moref == id) ? new HostSystem() : null;
                 case "Datastore": return state.Datastores.Any(d => d.Moref == id) ? new Datastore() : null;
@@ -120,9 +121,7 @@ namespace VMware.Vim
             }
             if (found.Count == 0)
                 return null;
-            return found.Select(moRef => moRef.Type == "Datacenter"
-                ? new Datacenter { MoRef = moRef, Client = this, Name = Center.State.Datacenter }
-                : (EntityViewBase)GetView(moRef, properties)).ToList();
+            return found.Select(moRef => (EntityViewBase)GetView(moRef, properties)).ToList();
         }
 
         private static string Property(VmState vm, string path)
@@ -171,6 +170,10 @@ namespace VMware.Vim
 
     public class Datacenter : EntityViewBase
     {
+        public override void UpdateViewData()
+        {
+            Name = Center.State.Datacenter;
+        }
     }
 
     public class VirtualMachine : EntityViewBase
