@@ -138,9 +138,17 @@ namespace zenmerio.rdr.tests
         [Fact]
         public void RunCmdMergesStdoutAndStderr()
         {
-            string output = Helper.RunCmd("/bin/sh", "-c \"echo to-out; echo to-err 1>&2\"");
-            Assert.Contains("to-out", output);
-            Assert.Contains("to-err", output);
+            // Lines lost to a late handler, to both streams appending at once or to a timed wait
+            // show only now and then, so both waits run several times.
+            for (int i = 0; i < 20; i++)
+            {
+                foreach (int timeout in new[] { 0, 30 })
+                {
+                    string output = Helper.RunCmd("/bin/sh", "-c \"echo to-out; echo to-err 1>&2\"", timeout);
+                    Assert.Contains("to-out", output);
+                    Assert.Contains("to-err", output);
+                }
+            }
         }
 
         [Fact]

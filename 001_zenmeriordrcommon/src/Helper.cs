@@ -85,8 +85,6 @@ namespace zenmerio.rdr.common
             start.RedirectStandardOutput = true;
             Process process = Process.Start(start);
 
-            process.BeginOutputReadLine();
-
             process.OutputDataReceived +=
                 delegate(object sender, System.Diagnostics.DataReceivedEventArgs e)
                 {
@@ -97,6 +95,7 @@ namespace zenmerio.rdr.common
                         output = e.Data;
                     }
                 };
+            process.BeginOutputReadLine();
 
             process.WaitForExit();
             Logger.Information(output);
@@ -151,15 +150,13 @@ namespace zenmerio.rdr.common
             start.RedirectStandardError = true;
             Process process = Process.Start(start);
 
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-
             process.OutputDataReceived +=
                 delegate(object sender, System.Diagnostics.DataReceivedEventArgs e)
                 {
                     if (e.Data != null)
                     {
-                        output.Append(e.Data);
+                        // Both streams' handlers run on their own threads.
+                        lock (output) output.Append(e.Data);
                     }
                 };
 
@@ -168,9 +165,11 @@ namespace zenmerio.rdr.common
                 {
                     if (e.Data != null)
                     {
-                        output.Append(e.Data);
+                        lock (output) output.Append(e.Data);
                     }
                 };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             bool exited;
             // A timeout of zero or less waits without limit.
             if (timeoutsec <= 0) //not success on powershell testcode.
@@ -195,6 +194,11 @@ namespace zenmerio.rdr.common
                     {
                         output.Append("Execute Script timeout, check VM has Hyper-v Guest Service Interface enabled and is reporting as OK");
                     }
+                }
+                else
+                {
+                    // The timed wait can return before the last lines are read; this one waits for them.
+                    process.WaitForExit();
                 }
             }
 
