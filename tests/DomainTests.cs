@@ -58,6 +58,12 @@ namespace zenmerio.rdr.tests
             Assert.Equal(JobResult.Warning, db.rto_status);
             Assert.Equal(7, db.job_id);
             Assert.Equal("nightly", db.job_name);
+
+            job.profile = null;
+            compliance = job.GetJobCompliance();
+            Assert.Equal(JobResult.Failed, compliance.compliance_status);
+            Assert.Equal(new[] { "", "", "" }, new[] { compliance.profile_rto, compliance.profile_rpo, compliance.profile_name });
+            Assert.All(compliance.virtual_machines, v => Assert.Equal(new object[] { JobResult.Failed, "", "", "" }, new object[] { v.compliance_status, v.profile_rto, v.profile_rpo, v.profile_name }));
         }
 
         [Fact]
@@ -184,6 +190,14 @@ namespace zenmerio.rdr.tests
             Assert.Contains("text/html", data);
             Assert.Contains("report.csv", data);
             Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("vm,status\nweb,ok")), data);
+
+            var standardPort = new TcpListener(IPAddress.Loopback, 25);
+            standardPort.Start();
+            received = Task.Run(() => ReceiveOneMail(standardPort));
+            new Mail { From = new MailAddress("rdr@appliance.test"), Address = "ops@site.test", Body = "no port", Server = "127.0.0.1" }.Send();
+            Assert.True(received.Wait(TimeSpan.FromSeconds(30)));
+            standardPort.Stop();
+            Assert.Contains("RCPT TO:<ops@site.test>", received.Result);
         }
 
         private static string ReceiveOneMail(TcpListener listener)

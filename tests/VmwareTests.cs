@@ -127,10 +127,10 @@ namespace zenmerio.rdr.tests
         [Fact]
         public void PowerOffShutdownAndDelete()
         {
+            _vc.Vim.CreateTempSnapshot("vm-102", "db01");
             _vc.Vim.Shutdown("vm-102", "db01");
             Assert.Equal(VirtualMachinePowerState.poweredOff, _vc.State("vm-102").PowerState);
 
-            _vc.Vim.CreateTempSnapshot("vm-102", "db01");
             _vc.State("vm-102").PowerState = VirtualMachinePowerState.poweredOn;
             _vc.State("vm-102").NumCpu = 8;
             _vc.Vim.PowerOff("vm-102", "db01");
@@ -215,6 +215,11 @@ namespace zenmerio.rdr.tests
             _vc.Vim.BackToWinPE("vm-202", "winpe");
             Assert.Equal(2048, winpe.MemoryMB);
             Assert.Empty(winpe.Snapshots);
+
+            _vc.Vim.CreateTempSnapshot("vm-203", "undated");
+            _vc.Vim.CreateVMSnapshot("vm-203", "undated", "\"job\":\"an administrator's own snapshot\"", 3);
+            _vc.Vim.CreateVMSnapshot("vm-203", "undated", "\"job\":\"nightly without a date\"", 3);
+            Assert.Equal(3, Flatten(_vc.State("vm-203").Snapshots).Count());
         }
 
         private static IEnumerable<SnapshotState> Flatten(IEnumerable<SnapshotState> tree)
@@ -235,6 +240,13 @@ namespace zenmerio.rdr.tests
 
             var ex = Assert.Throws<Exception>(() => _vc.Vim.RunAppScript("vm-105", "lnx01", "root", "guest-pass", false, 60, "fail.sh", "httpd", tools));
             Assert.Equal("ERROR: Exitcode (4) message (service httpd is down\n)", ex.Message);
+
+            string zips = Directory.CreateDirectory(Path.Combine(Environment.CurrentDirectory, "apptests", "tools")).FullName;
+            File.WriteAllText(Path.Combine(zips, "unpack.zip"), "archive bytes");
+            File.WriteAllText(Path.Combine(tools, "unpack.sh"), "#!/bin/sh\ncat \"$(dirname \"$0\")/unpack.zip\" > \"$0.out\"\n");
+            _vc.Vim.RunAppScript("vm-105", "lnx01", "root", "guest-pass", false, 60, "unpack.sh", "", tools);
+            File.Delete(Path.Combine(zips, "unpack.zip"));
+            Assert.Equal("archive bytes", File.ReadAllText(Directory.GetFiles(_vc.GuestDir, "*unpack.sh.out").Single()));
         }
 
         [Fact]
@@ -292,7 +304,7 @@ namespace zenmerio.rdr.tests
     }
 
     /// <summary>
-    /// PowerOn waits 40 s by design, so it has its own vCenter and runs beside the other tests.
+    /// Each PowerOn waits 40 s by design, so it has its own vCenter and runs beside the other tests.
     /// </summary>
     public class VimPowerOnTests
     {
@@ -306,6 +318,9 @@ namespace zenmerio.rdr.tests
             Assert.True(vm.ToolsInstallerMounted);
             Assert.Equal("Keep", vm.ExtraConfig["uuid.action"]);
             Assert.Equal("The attempted operation cannot be performed in the current state (Powered on).", Assert.Throws<Exception>(() => vc.Vim.PowerOn("vm-103", "app01", false, 120)).Message);
+
+            vc.State("vm-101").GuestHostName = null;
+            Assert.Equal("ERROR: Timeout exceeded, code: 102", Assert.Throws<Exception>(() => vc.Vim.PowerOn("vm-101", "web01", false, 5)).Message);
         }
     }
 }

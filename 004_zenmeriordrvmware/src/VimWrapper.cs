@@ -170,9 +170,7 @@ namespace zenmerio.rdr.vmware
             if (vmHost != null && vmHost.Config.Product.Version.StartsWith("4")) {
                 FullCheckGuest = false;
             }
-            // Integer division turns seconds into whole minutes: 150 s gives 2 minutes, and
-            // anything under 60 s gives 0, so the wait ends at once.
-            WaitForVirtualMachinePoweOn(vm, timeoutsec / 60, FullCheckGuest);
+            WaitForVirtualMachinePoweOn(vm, timeoutsec, FullCheckGuest);
             
             CheckVMTools(vm);
 
@@ -441,12 +439,11 @@ namespace zenmerio.rdr.vmware
             if (vm.Snapshot != null && vm.Snapshot.RootSnapshotList != null) {
                 VMSnapshotToList(vm.Snapshot.RootSnapshotList, ref snaps);
 
-                // Only descriptions longer than 20 characters are compared. If the new descriptor
-                // has no date, compareDate is "", and every old snapshot whose description also
-                // fails to parse matches and is removed with its children.
+                // Only descriptions longer than 20 characters are compared. A new descriptor
+                // without a date removes nothing.
                 snaps.Where(s => s.Description.Length > 20)
                     .Select(s => new { s, currDate = GetSnapshotDate(s.Description) })
-                    .Where(a => a.currDate == compareDate)
+                    .Where(a => !string.IsNullOrEmpty(compareDate) && a.currDate == compareDate)
                     .Select(x => x.s)
                     .ToList()
                     .ForEach(snap => {
@@ -825,8 +822,8 @@ namespace zenmerio.rdr.vmware
             if (File.Exists(zippath)) {
                 string zipremotefile = guestFileManager.CreateTemporaryFileInGuest(vmMoref, npAuthentication, String.Empty, zipfile, String.Empty);
                 // The zip goes into the same guest directory as the temp file but keeps its plain
-                // name. The split on '\\' expects a Windows-style path.
-                zipremotefile = zipremotefile.Substring(0, zipremotefile.LastIndexOf('\\')) + "\\" + zipfile;
+                // name.
+                zipremotefile = zipremotefile.Substring(0, zipremotefile.LastIndexOf(osIsWindows ? '\\' : '/')) + (osIsWindows ? "\\" : "/") + zipfile;
 
                 Logger.Information("     Copying " + zippath + " to guestos " + zipremotefile + "...");
 
@@ -1143,7 +1140,7 @@ namespace zenmerio.rdr.vmware
             }
         }
 
-        private static void WaitForVirtualMachinePoweOn(VirtualMachine vm, int timeOutMin, bool fullCheck) 
+        private static void WaitForVirtualMachinePoweOn(VirtualMachine vm, int timeOutSec, bool fullCheck) 
         {
             try {
                 using (CancellationTokenSource source = new CancellationTokenSource()) {
@@ -1151,9 +1148,7 @@ namespace zenmerio.rdr.vmware
                     System.Threading.Tasks.Task ev = System.Threading.Tasks.Task.Factory.StartNew(() => {
                         int retry = 3;
                         while (true) {
-                            if (ct.IsCancellationRequested) {
-                                break;
-                            }
+                            ct.ThrowIfCancellationRequested();
 
                             Thread.Sleep(1500);
                             try {
@@ -1176,11 +1171,12 @@ namespace zenmerio.rdr.vmware
                         }
                     }, ct);
 
-                    // On timeout the token is cancelled and this method returns without throwing.
-                    // The background loop stops at its next check.
-                    bool completed = ev.Wait(timeOutMin * 60 * 1000);
+                    // On timeout the token is cancelled and the background loop ends at its next
+                    // check, which makes the wait below throw the timeout.
+                    bool completed = ev.Wait(timeOutSec * 1000);
                     if (!completed) {
                         source.Cancel();
+                        ev.Wait();
                     }
                 }
             }catch(AggregateException ae) {

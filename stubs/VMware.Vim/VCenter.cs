@@ -190,7 +190,7 @@ namespace VMware.Vim
 
         // Snapshots.
 
-        internal ManagedObjectReference CreateSnapshot(VmState vm, string name, string description)
+        internal ManagedObjectReference CreateSnapshot(VmState vm, string name, string description, bool memory)
         {
             DateTime now = DateTime.Now;
             _clock = now > _clock ? now : _clock.AddMilliseconds(1);
@@ -202,6 +202,9 @@ namespace VMware.Vim
                 CreateTime = _clock,
                 Saved = vm.Copy()
             };
+            // Without memory there is no running guest to return to: the snapshot is of a powered-off VM.
+            if (!memory)
+                snapshot.Saved.PowerState = VirtualMachinePowerState.poweredOff;
             SnapshotState current = Locate(vm.Snapshots, vm.CurrentSnapshot, out _, out _);
             (current == null ? vm.Snapshots : current.Children).Add(snapshot);
             vm.CurrentSnapshot = snapshot.Moref;

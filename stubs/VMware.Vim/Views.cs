@@ -321,7 +321,7 @@ namespace VMware.Vim
         public ManagedObjectReference CreateSnapshot(string name, string description, bool memory, bool quiesce)
         {
             ManagedObjectReference snapshot = null;
-            Act(vm => snapshot = Center.CreateSnapshot(vm, name, description));
+            Act(vm => snapshot = Center.CreateSnapshot(vm, name, description, memory));
             return snapshot;
         }
     }

@@ -83,8 +83,8 @@ namespace zenmerio.rdr.domain.dtos
                     mailObj.Attachments.Add(new Attachment(stream, mail.AttachmentName, mail.AttachementFormat));
                 }
 
-                // A missing Port passes 0 to SmtpClient.
-                using (SmtpClient smtpClientObj = new SmtpClient(mail.Server) { Port = mail.Port.HasValue ? mail.Port.Value : 0 })
+                // Without a Port, SmtpClient keeps its own default port.
+                using (SmtpClient smtpClientObj = mail.Port.HasValue ? new SmtpClient(mail.Server, mail.Port.Value) : new SmtpClient(mail.Server))
                 {
                     smtpClientObj.EnableSsl = mail.SslEnabled;
                     smtpClientObj.Credentials = new NetworkCredential(mail.Username, mail.Password);

@@ -90,10 +90,10 @@ namespace zenmerio.rdr.domain.models
             jobCompliance.rto_actual = maxRtoActual.HasValue ? maxRtoActual.Value.ToShortFormatString() : string.Empty;
 
             // Profile target as the number plus the frequency's first letter lowercased, e.g. 4
-            // HOUR gives "4 h"; this throws when profile is null.
-            jobCompliance.profile_rto = this.profile.rto + " " + this.profile.rto_frequency.ToString().Substring(0, 1).ToLower();
-            jobCompliance.profile_rpo = this.profile.rpo + " " + this.profile.rpo_frequency.ToString().Substring(0, 1).ToLower();
-            jobCompliance.profile_name = this.profile.name;
+            // HOUR gives "4 h"; without a profile the three fields stay empty.
+            jobCompliance.profile_rto = this.profile == null ? string.Empty : this.profile.rto + " " + this.profile.rto_frequency.ToString().Substring(0, 1).ToLower();
+            jobCompliance.profile_rpo = this.profile == null ? string.Empty : this.profile.rpo + " " + this.profile.rpo_frequency.ToString().Substring(0, 1).ToLower();
+            jobCompliance.profile_name = this.profile == null ? string.Empty : this.profile.name;
 
 
             if (jobCompliance.rpo_status == JobResult.Successful && jobCompliance.rto_status == JobResult.Successful)
@@ -197,9 +197,9 @@ namespace zenmerio.rdr.domain.models
                     rpo_actual = timeBetweenRP.HasValue ? timeBetweenRP.Value.ToShortFormatString() : string.Empty,
                     rpo_status = rpoStatus,
                     compliance_status = compliance,
-                    profile_rto = this.profile.rto + " " + this.profile.rto_frequency.ToString().Substring(0, 1).ToLower(),
-                    profile_rpo = this.profile.rpo + " " + this.profile.rpo_frequency.ToString().Substring(0, 1).ToLower(),
-                    profile_name = this.profile.name,
+                    profile_rto = this.profile == null ? string.Empty : this.profile.rto + " " + this.profile.rto_frequency.ToString().Substring(0, 1).ToLower(),
+                    profile_rpo = this.profile == null ? string.Empty : this.profile.rpo + " " + this.profile.rpo_frequency.ToString().Substring(0, 1).ToLower(),
+                    profile_name = this.profile == null ? string.Empty : this.profile.name,
                     rpo_actual_timespan = timeBetweenRP,
                     rto_actual_timespan = timeRTOCalculated,
                 });
