@@ -435,15 +435,15 @@ namespace zenmerio.rdr.vmware
             List<InternalUseVMSnapshot> snaps = new List<InternalUseVMSnapshot>();
             bool createSnapshot = true;
 
-            // Clear all snapshots taken in the same day as the restore point.
-            if (vm.Snapshot != null && vm.Snapshot.RootSnapshotList != null) {
+            // Clear all snapshots taken in the same day as the restore point. A new descriptor
+            // without a date removes nothing.
+            if (!string.IsNullOrEmpty(compareDate) && vm.Snapshot != null && vm.Snapshot.RootSnapshotList != null) {
                 VMSnapshotToList(vm.Snapshot.RootSnapshotList, ref snaps);
 
-                // Only descriptions longer than 20 characters are compared. A new descriptor
-                // without a date removes nothing.
+                // Only descriptions longer than 20 characters are compared.
                 snaps.Where(s => s.Description.Length > 20)
                     .Select(s => new { s, currDate = GetSnapshotDate(s.Description) })
-                    .Where(a => !string.IsNullOrEmpty(compareDate) && a.currDate == compareDate)
+                    .Where(a => a.currDate == compareDate)
                     .Select(x => x.s)
                     .ToList()
                     .ForEach(snap => {
