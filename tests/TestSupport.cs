@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
+using Xunit;
 using zenmerio.rdr.common;
 
 namespace zenmerio.rdr.tests
@@ -24,6 +27,21 @@ namespace zenmerio.rdr.tests
             {
                 if (Logger._logger == null)
                     Logger.Init(Path.Combine(NewDir(), "tests.log"), false);
+            }
+        }
+
+        /// <summary>
+        /// Runs a program to its end and returns its output; it must exit with 0.
+        /// </summary>
+        public static string Run(string file, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                Task<string> error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, error.Result);
+                return output;
             }
         }
 

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using Xunit;
 using zenmerio.rdr.common;
 using zenmerio.rdr.ueb;
@@ -10,22 +12,46 @@ using zenmerio.stubs.ueb;
 namespace zenmerio.rdr.tests
 {
     /// <summary>
-    /// One appliance stand-in on port 80, where the default UebWrapper looks for the local appliance.
+    /// The appliance stand-in over http on port 80, where the default UebWrapper looks for the local
+    /// appliance, and over https on a free port as a remote appliance, with a certificate for localhost
+    /// that this user's Mono trust store holds while the tests run.
     /// </summary>
     public class ApplianceFixture : IDisposable
     {
+        private readonly string _trusted;
+
         public ApplianceFixture()
         {
             TestSupport.EnsureLogger();
-            Server = new ApplianceServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appliance-state.json"));
+            string state = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appliance-state.json");
+            Server = new ApplianceServer(state);
             Server.Start(80);
+
+            string dir = TestSupport.NewDir();
+            string cert = Path.Combine(dir, "cert.pem"), key = Path.Combine(dir, "key.pem"), pfx = Path.Combine(dir, "cert.pfx");
+            TestSupport.Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {key} -out {cert} -days 1 -subj /CN=localhost/OU={Guid.NewGuid():N} -addext subjectAltName=DNS:localhost");
+            TestSupport.Run("openssl", $"pkcs12 -export -legacy -in {cert} -inkey {key} -out {pfx} -passout pass:");
+            string trust = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".mono", "new-certs", "Trust")).FullName;
+            _trusted = Path.Combine(trust, TestSupport.Run("openssl", $"x509 -hash -noout -in {cert}").Trim() + ".0");
+            File.Copy(cert, _trusted, true);
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            TlsPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            RemoteServer = new ApplianceServer(state);
+            RemoteServer.Start(TlsPort, new X509Certificate2(pfx, string.Empty));
         }
 
         public ApplianceServer Server { get; }
+        public ApplianceServer RemoteServer { get; }
+        public int TlsPort { get; }
 
         public void Dispose()
         {
             Server.Dispose();
+            RemoteServer.Dispose();
+            File.Delete(_trusted);
         }
     }
 
@@ -44,9 +70,9 @@ namespace zenmerio.rdr.tests
             _fixture = fixture;
         }
 
-        private static UebWrapper LoggedIn()
+        private UebWrapper LoggedIn()
         {
-            var ueb = new UebWrapper("127.0.0.1", 80, "admin", "stand-in-pass");
+            var ueb = new UebWrapper("localhost", _fixture.TlsPort, "admin", "stand-in-pass");
             ueb.Login();
             return ueb;
         }
@@ -55,8 +81,10 @@ namespace zenmerio.rdr.tests
         public void LoginAcceptsTheUserAndRefusesAWrongPassword()
         {
             LoggedIn().Dispose();
-            var ex = Assert.Throws<Exception>(() => new UebWrapper("127.0.0.1", 80, "admin", "wrong").Login());
+            var ex = Assert.Throws<Exception>(() => new UebWrapper("localhost", _fixture.TlsPort, "admin", "wrong").Login());
             Assert.Equal("Invalid username or password", ex.Message);
+            // A remote appliance is reached over TLS only, so the password never goes out in plain http.
+            Assert.ThrowsAny<Exception>(() => new UebWrapper("localhost", 80, "admin", "stand-in-pass").Login());
         }
 
         [Fact]

@@ -254,8 +254,8 @@ namespace zenmerio.rdr.tests
         {
             string dir = TestSupport.NewDir();
             string cert = Path.Combine(dir, "cert.pem"), key = Path.Combine(dir, "key.pem"), der = Path.Combine(dir, "cert.der");
-            Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {key} -out {cert} -days 1 -subj /CN=vcenter.rdr.test");
-            Run("openssl", $"x509 -in {cert} -outform der -out {der}");
+            TestSupport.Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -keyout {key} -out {cert} -days 1 -subj /CN=vcenter.rdr.test");
+            TestSupport.Run("openssl", $"x509 -in {cert} -outform der -out {der}");
             string thumbprint = string.Join(":", Enumerable.Range(0, 20).Select(i => new X509Certificate2(der).Thumbprint.Substring(i * 2, 2)));
 
             using (Process server = Process.Start(new ProcessStartInfo("openssl", $"s_server -accept 127.0.0.1:443 -cert {cert} -key {key} -www -quiet") { UseShellExecute = false, RedirectStandardInput = true }))
@@ -273,16 +273,6 @@ namespace zenmerio.rdr.tests
                 {
                     server.Kill();
                 }
-            }
-        }
-
-        private static void Run(string file, string arguments)
-        {
-            using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                process.StandardError.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
             }
         }
 

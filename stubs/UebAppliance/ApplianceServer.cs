@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -28,11 +29,19 @@ namespace zenmerio.stubs.ueb
             _state = JObject.Parse(File.ReadAllText(stateFile));
         }
 
-        public void Start(int port)
+        /// <summary>
+        /// Serves plain http, or https with the certificate (which holds its private key) when one is
+        /// given, as a remote appliance does.
+        /// </summary>
+        public void Start(int port, X509Certificate2 certificate = null)
         {
-            _listener = new HttpListener();
-            _listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
-            _listener.Prefixes.Add(string.Format("http://localhost:{0}/", port));
+            // Mono's listener takes a certificate through Mono.Security, which is not among the net48
+            // reference assemblies, so it is bound when the stand-in runs.
+            _listener = certificate == null ? new HttpListener() : (HttpListener)Type.GetType("Mono.Security.Interface.MonoTlsProviderFactory, Mono.Security", true)
+                .GetMethod("CreateHttpListener").Invoke(null, new object[] { certificate, null, null });
+            string scheme = certificate == null ? "http" : "https";
+            _listener.Prefixes.Add(string.Format("{0}://127.0.0.1:{1}/", scheme, port));
+            _listener.Prefixes.Add(string.Format("{0}://localhost:{1}/", scheme, port));
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
@@ -313,14 +322,15 @@ namespace zenmerio.stubs.ueb
     public static class Program
     {
         /// <summary>
-        /// UebAppliance.exe [port] [state.json]: serves until the process is stopped.
+        /// UebAppliance.exe [port] [state.json] [certificate.pfx]: serves until the process is stopped,
+        /// over https when a PKCS#12 file with the certificate and its key (no password) is given.
         /// </summary>
         public static void Main(string[] args)
         {
             int port = args.Length > 0 ? int.Parse(args[0]) : 80;
             string state = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appliance-state.json");
             var server = new ApplianceServer(state);
-            server.Start(port);
+            server.Start(port, args.Length > 2 ? new X509Certificate2(args[2], string.Empty) : null);
             Console.WriteLine("UEB appliance stand-in listening on 127.0.0.1:{0} and localhost:{0}", port);
             Thread.Sleep(Timeout.Infinite);
         }

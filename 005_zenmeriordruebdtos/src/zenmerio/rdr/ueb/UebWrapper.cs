@@ -62,7 +62,7 @@ namespace zenmerio.rdr.ueb
         {
             _user = user;
             _password = password;
-            _httpClient = new HttpClient { Timeout = _httpTimeout, BaseAddress = new Uri(string.Format("http://{0}:{1}", ip, port)) };
+            _httpClient = new HttpClient { Timeout = _httpTimeout, BaseAddress = new Uri(string.Format("https://{0}:{1}", ip, port)) };
             _httpClient.DefaultRequestHeaders.Clear();
             _httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         }
@@ -242,15 +242,13 @@ namespace zenmerio.rdr.ueb
                     throw ex;
                 }
                 catch { }
-                finally
-                {
-                    if ((sw.ElapsedMilliseconds / 1000) > timeout)
-                    {
-                        throw new TimeoutException("Timeout");
-                    }
 
-                    Thread.Sleep(1500);
+                if ((sw.ElapsedMilliseconds / 1000) > timeout)
+                {
+                    throw new TimeoutException("Timeout");
                 }
+
+                Thread.Sleep(1500);
             }
         }
 
@@ -295,15 +293,13 @@ namespace zenmerio.rdr.ueb
                     }
                 }
                 catch { }
-                finally
-                {
-                    if ((sw.ElapsedMilliseconds / 1000) > timeout)
-                    {
-                        throw new TimeoutException("Timeout");
-                    }
 
-                    Thread.Sleep(1500);
+                if ((sw.ElapsedMilliseconds / 1000) > timeout)
+                {
+                    throw new TimeoutException("Timeout");
                 }
+
+                Thread.Sleep(1500);
             }
         }
 
@@ -358,7 +354,12 @@ namespace zenmerio.rdr.ueb
         /// <param name="status"></param>
         public void CheckWirStatus(int instanceId, string status)
         {
-            var ir = this.GetActiveIR().wir.FirstOrDefault(f => f.id == instanceId);
+            var activeIr = this.GetActiveIR();
+            if (activeIr == null)
+            {
+                throw new Exception(string.Format("Cant read the virtual clients from the appliance to check Windows Replica ({0})", instanceId));
+            }
+            var ir = activeIr.wir.FirstOrDefault(f => f.id == instanceId);
             if (ir != null)
             {
                 if (ir.mode.ToLower() != status)
@@ -425,15 +426,13 @@ namespace zenmerio.rdr.ueb
                     throw;
                 }
                 catch { }
-                finally
-                {
-                    if ((sw.ElapsedMilliseconds / 1000) > timeout)
-                    {
-                        throw new TimeoutException("Timeout");
-                    }
 
-                    Thread.Sleep(1500);
+                if ((sw.ElapsedMilliseconds / 1000) > timeout)
+                {
+                    throw new TimeoutException("Timeout");
                 }
+
+                Thread.Sleep(1500);
             }
         }
 
@@ -458,7 +457,7 @@ namespace zenmerio.rdr.ueb
                 Audit = true,
                 Poweron = false,
                 Backup_id = backupId,
-                Target = new TargetHv { Directory = destinationPath, Switch = string.Empty, Host = serverName, Name = vmName }
+                Target = new TargetHv { Directory = destinationPath, Switch = switchName, Host = serverName, Name = vmName }
             };
 
             var ir = this.GetActiveIR();
@@ -521,15 +520,13 @@ namespace zenmerio.rdr.ueb
                     throw ex;
                 }
                 catch { }
-                finally
-                {
-                    if ((sw.ElapsedMilliseconds / 1000) > timeout)
-                    {
-                        throw new TimeoutException("Timeout");
-                    }
 
-                    Thread.Sleep(1500);
+                if ((sw.ElapsedMilliseconds / 1000) > timeout)
+                {
+                    throw new TimeoutException("Timeout");
                 }
+
+                Thread.Sleep(1500);
             }
         }
 
@@ -581,15 +578,13 @@ namespace zenmerio.rdr.ueb
                         }
                     }
                     catch { }
-                    finally
-                    {
-                        if ((sw.ElapsedMilliseconds / 1000) > timeout)
-                        {
-                            throw new TimeoutException("Timeout");
-                        }
 
-                        Thread.Sleep(1500);
+                    if ((sw.ElapsedMilliseconds / 1000) > timeout)
+                    {
+                        throw new TimeoutException("Timeout");
                     }
+
+                    Thread.Sleep(1500);
                 }
             }
             else if (irType == (short)IRType.vm_backup || irType == (short)IRType.wprotect_backup)
@@ -654,15 +649,13 @@ namespace zenmerio.rdr.ueb
                         }
                     }
                     catch { }
-                    finally
-                    {
-                        if ((sw.ElapsedMilliseconds / 1000) > timeout)
-                        {
-                            throw new TimeoutException("Timeout");
-                        }
 
-                        Thread.Sleep(1500);
+                    if ((sw.ElapsedMilliseconds / 1000) > timeout)
+                    {
+                        throw new TimeoutException("Timeout");
                     }
+
+                    Thread.Sleep(1500);
                 }
             }
         }
