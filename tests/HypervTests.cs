@@ -140,6 +140,8 @@ namespace zenmerio.rdr.tests
 
             _hv.RunAppScript(HyperVHostFixture.Web, false, false, "OUT=standard.out sh " + echo, 30, new List<HVParam> { new HVParam("port", "22"), new HVParam("host", "db 01") }, "port_check", "127.0.0.1");
             Assert.Equal("-port 22 -host db 01", File.ReadAllText(Path.Combine(dir, "standard.out")).Trim());
+            _hv.RunAppScript(HyperVHostFixture.Web, false, false, "OUT=bare.out sh " + echo, 30, new List<HVParam>(), "ping", "127.0.0.1");
+            Assert.Equal("", File.ReadAllText(Path.Combine(dir, "bare.out")).Trim());
 
             _hv.RunAppScript(HyperVHostFixture.Web, true, false, "OUT=windows.out sh " + echo, 30, new List<HVParam> { new HVParam("Service", "spooler") }, "service_check", "127.0.0.1");
             Assert.Equal("-Service spooler", File.ReadAllText(Path.Combine(dir, "windows.out")).Trim());

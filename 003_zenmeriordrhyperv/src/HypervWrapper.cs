@@ -159,6 +159,8 @@ namespace zenmerio.rdr.hyperv
                 else
                 {
                     parameters = string.Join(" ", hvParams.Select(s => $"-{s.Name} '{s.Value}'"));
+                    if (string.IsNullOrEmpty(parameters))
+                        parameters = "-";
                 }
             }
 

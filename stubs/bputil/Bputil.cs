@@ -84,9 +84,12 @@ namespace zenmerio.stubs.bputil
             {
                 if (args[i] == "-xmlkvp")
                 {
+                    // Like the script's own parameter, it takes the next word whatever it is; a test's
+                    // parameters run on to -command.
                     var kvp = new List<string>();
-                    while (i + 1 < args.Length && args[i + 1] != "-command")
+                    do
                         kvp.Add(args[++i]);
+                    while (i + 1 < args.Length && args[i + 1] != "-command");
                     options["xmlkvp"] = string.Join(" ", kvp);
                 }
                 else if (args[i].StartsWith("-") && i + 1 < args.Length)
@@ -208,7 +211,8 @@ namespace zenmerio.stubs.bputil
         private static string AppTest(Dictionary<string, string> options)
         {
             string command = Encoding.UTF8.GetString(Convert.FromBase64String(Option(options, "command")));
-            string parameters = options.ContainsKey("xmlkvp") ? options["xmlkvp"] : string.Empty;
+            // "-" stands for no parameters.
+            string parameters = options.ContainsKey("xmlkvp") && options["xmlkvp"] != "-" ? options["xmlkvp"] : string.Empty;
             if (Option(options, "isCustom") != "1")
             {
                 if (Option(options, "isWindows") == "1")
