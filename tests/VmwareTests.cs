@@ -220,6 +220,13 @@ namespace zenmerio.rdr.tests
             _vc.Vim.CreateVMSnapshot("vm-203", "undated", "\"job\":\"an administrator's own snapshot\"", 3);
             _vc.Vim.CreateVMSnapshot("vm-203", "undated", "\"job\":\"nightly without a date\"", 3);
             Assert.Equal(3, Flatten(_vc.State("vm-203").Snapshots).Count());
+
+            // A call while vCenter cannot be reached drops the session; the temp snapshot connects again.
+            VCenter.SetRunning(_vc.Address, false);
+            Assert.Throws<WebException>(() => _vc.Vim.FindVMByName("rp"));
+            VCenter.SetRunning(_vc.Address, true);
+            _vc.Vim.CreateTempSnapshot("vm-201", "rp");
+            Assert.Contains(Flatten(vm.Snapshots), s => s.Name == "Zenmerio_Rdr_temp");
         }
 
         private static IEnumerable<SnapshotState> Flatten(IEnumerable<SnapshotState> tree)

@@ -261,6 +261,9 @@ namespace zenmerio.rdr.vmware
             VirtualMachine vm = vms.Cast<VirtualMachine>()
                                     .OrderByDescending(x => x.Name)
                                     .FirstOrDefault();
+            if (vm == null) {
+                throw new Exception(string.Format(Resources.Messages.exceptionVMNotFound, name));
+            }
 
             // The name must end with "_yyyyMMdd_HHmmss." because the substring starts at the
             // second-to-last underscore and ParseExact must match it whole. Sorting by name puts
@@ -517,7 +520,10 @@ namespace zenmerio.rdr.vmware
 
             // Finds the first snapshot with the temp name, checking each level before its
             // children.
-            VirtualMachineSnapshotTree vmSnapshot = FindSnapshot(vm.Snapshot.RootSnapshotList, SNAPSHOTTEMPNAME);
+            VirtualMachineSnapshotTree vmSnapshot = FindSnapshot(vm.Snapshot?.RootSnapshotList, SNAPSHOTTEMPNAME);
+            if(vmSnapshot == null) {
+                throw new Exception(string.Format(Resources.Messages.exceptionVMSnapshotNotFound, SNAPSHOTTEMPNAME, vmName));
+            }
             
             VirtualMachineSnapshot snapshot = FindObjectById<VirtualMachineSnapshot>(vmSnapshot.Snapshot.Value);
             if(snapshot == null) {
@@ -530,11 +536,10 @@ namespace zenmerio.rdr.vmware
             snapshot.RemoveSnapshot(true, null);
         }
 
-        /// <summary>
-        /// Unlike the other public calls, this one does not call CheckConnection first.
-        /// </summary>
         public void CreateTempSnapshot(string vmMoref, string vmName) 
         {
+            CheckConnection();
+
             VirtualMachine vm = FindObjectById<VirtualMachine>(vmMoref, new string[] { "name" });
             if(vm == null) {
                 throw new Exception(string.Format(Resources.Messages.exceptionVMNotFound, vmName));
@@ -644,10 +649,10 @@ namespace zenmerio.rdr.vmware
             // gets the web client console on 9443.
             if (vimClient.ServiceContent.About.Version.StartsWith("5.")) {
                 return string.Format("https://{0}:{1}/console/?vmId={2}&vmName={3}&host={4}&sessionTicket={5}&thumbprint={6}",
-                                        _ip, 7343, vmMoref, vmName, fqdn.Value, sessionTicket, certificateThumbprintSb);
+                                        _ip, 7343, vmMoref, Uri.EscapeDataString(vmName), fqdn.Value, sessionTicket, certificateThumbprintSb);
             }
             return string.Format("https://{0}:{1}/vsphere-client/webconsole.html?vmId={2}&vmName={3}&host={4}&sessionTicket={5}&thumbprint={6}",
-                                    _ip, 9443, vmMoref, vmName, fqdn.Value, sessionTicket, certificateThumbprintSb);
+                                    _ip, 9443, vmMoref, Uri.EscapeDataString(vmName), fqdn.Value, sessionTicket, certificateThumbprintSb);
         }
         #endregion
 
@@ -1092,10 +1097,10 @@ namespace zenmerio.rdr.vmware
             } catch(SoapException) {
                 // Reset connection
                 vimClient = null;
-                return new Collection<EntityViewBase>();
+                throw;
             }
             catch (VimException e) {
-                // A missing managed object also gives an empty list, and callers report it as not
+                // A missing managed object gives an empty list, and callers report it as not
                 // found.
                 if (e.MethodFault.GetType() == typeof(ManagedObjectNotFound)) {
                     return new Collection<EntityViewBase>();

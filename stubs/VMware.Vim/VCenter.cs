@@ -27,6 +27,7 @@ namespace VMware.Vim
         private readonly Dictionary<string, List<Process>> _guestProcesses = new Dictionary<string, List<Process>>();
         private int _next = 1;
         private DateTime _clock = DateTime.MinValue;
+        private bool _stopped;
 
         private VCenter(string inventoryFile)
         {
@@ -40,6 +41,21 @@ namespace VMware.Vim
         {
             lock (centers)
                 centers[host] = new VCenter(inventoryFile);
+        }
+
+        /// <summary>
+        /// Stops the vCenter at host, or starts it again: while it is stopped, connections and calls fail
+        /// as they do when it cannot be reached.
+        /// </summary>
+        public static void SetRunning(string host, bool running)
+        {
+            For(host)._stopped = !running;
+        }
+
+        internal void RequireRunning()
+        {
+            if (_stopped)
+                throw new WebException("Unable to connect to the remote server", WebExceptionStatus.ConnectFailure);
         }
 
         internal static VCenter For(string host)

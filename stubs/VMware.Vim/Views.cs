@@ -34,6 +34,7 @@ namespace VMware.Vim
         public ServiceContent Connect(string serviceUrl)
         {
             Center = VCenter.For(new Uri(serviceUrl).Host);
+            Center.RequireRunning();
             ServiceContent = new ServiceContent
             {
                 About = new AboutInfo { Version = Center.State.Version },
@@ -57,6 +58,7 @@ namespace VMware.Vim
 
         private void RequireSession()
         {
+            Center.RequireRunning();
             if (_session == null)
                 throw VCenter.Fault(new MethodFault(), "The session is not authenticated.");
         }
