@@ -71,9 +71,9 @@ namespace zenmerio.rdr.domain.dtos
                 From = new MailAddress(mail.From.ToString())
             })
             {
-                // Address holds recipients separated by ';'; an empty entry such as from a
-                // trailing ';' makes MailAddressCollection.Add throw.
-                mail.Address.Split(';').ToList().ForEach(x => mailObj.To.Add(x));
+                // Address holds recipients separated by ';'; empty entries, such as from a
+                // trailing ';', are skipped.
+                mail.Address.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList().ForEach(x => mailObj.To.Add(x));
 
                 if (!string.IsNullOrEmpty(mail.Attachment))
                 {
