@@ -99,7 +99,7 @@ namespace zenmerio.rdr.vmware
 
         public void PowerOn(string vmMoref, string vmName, bool mountTools, int timeoutsec) 
         {
-            bool FullCheckGuest = false;
+            bool fullCheckGuest = false;
 
             CheckConnection();
 
@@ -165,12 +165,12 @@ namespace zenmerio.rdr.vmware
 
             // Check if the VM must wait for complete start
             HostSystem vmHost = FindObjectById<HostSystem>(vm.Runtime.Host.Value, new string[] { "config.product" });
-            // FullCheckGuest is false on every path, so the wait only needs a guest host name and
+            // fullCheckGuest is false on every path, so the wait only needs a guest host name and
             // running tools, not guest network data.
             if (vmHost != null && vmHost.Config.Product.Version.StartsWith("4")) {
-                FullCheckGuest = false;
+                fullCheckGuest = false;
             }
-            WaitForVirtualMachinePoweOn(vm, timeoutsec, FullCheckGuest);
+            WaitForVirtualMachinePowerOn(vm, timeoutsec, fullCheckGuest);
             
             CheckVMTools(vm);
 
@@ -286,8 +286,8 @@ namespace zenmerio.rdr.vmware
                 throw new Exception(string.Format(Resources.Messages.exceptionVMNotFound, vmName));
             }
 
-            HostSystem hostMoref = FindObjectById<HostSystem>(vm.Runtime.Host.Value, new string[] { "name", "parent", "network" });
-            if(hostMoref == null) {
+            HostSystem host = FindObjectById<HostSystem>(vm.Runtime.Host.Value, new string[] { "name", "parent", "network" });
+            if(host == null) {
                 throw new Exception(string.Format(Resources.Messages.exceptionHostNotFound, vm.Runtime.Host.Value));
             }
 
@@ -296,9 +296,9 @@ namespace zenmerio.rdr.vmware
             // The NIC specs are built from the current snapshot's config when there is one, so the
             // device keys edited are the ones from that snapshot's hardware.
             if(vm.Snapshot != null && vm.Snapshot.CurrentSnapshot != null) {
-                VirtualMachineSnapshot preparephase = FindObjectById<VirtualMachineSnapshot>(vm.Snapshot.CurrentSnapshot.Value);
-                if(preparephase != null && preparephase.Config != null) {
-                    vmConfigInfo = preparephase.Config;
+                VirtualMachineSnapshot currentSnapshot = FindObjectById<VirtualMachineSnapshot>(vm.Snapshot.CurrentSnapshot.Value);
+                if(currentSnapshot != null && currentSnapshot.Config != null) {
+                    vmConfigInfo = currentSnapshot.Config;
                 }
             }
             
@@ -315,7 +315,7 @@ namespace zenmerio.rdr.vmware
                     // A NIC is changed if its MAC matches, its label matches ignoring case, or the
                     // label is "*", which selects every ethernet card.
                     if(nic.MacAddress == nicMacAddress || (nic.DeviceInfo.Label.ToLower() == nicLabel.ToLower()) || (nicLabel == "*")) {
-                        VirtualNetworkSelector(netMoref, netName, hostMoref, ref nicspec, ref speclist);
+                        VirtualNetworkSelector(netMoref, netName, host, ref nicspec, ref speclist);
                     }
                 }
             }
@@ -479,9 +479,9 @@ namespace zenmerio.rdr.vmware
             // oldest are removed. With 0, every match is removed, including the one just created.
             snaps.Take(maxRecoreryPoint).ToList().ForEach(f => f.Flag = true);
             snaps.Where(f => !f.Flag).ToList().ForEach(f => {
-                VirtualMachineSnapshot vms = FindObjectById<VirtualMachineSnapshot>(f.Moref);
-                if (vms != null) {
-                    vms.RemoveSnapshot(false, null);
+                VirtualMachineSnapshot vmSnapshot = FindObjectById<VirtualMachineSnapshot>(f.Moref);
+                if (vmSnapshot != null) {
+                    vmSnapshot.RemoveSnapshot(false, null);
                 }
             });
         }
@@ -602,24 +602,24 @@ namespace zenmerio.rdr.vmware
             CheckConnection();
 
             // Read the shared token
-            SessionManager SessionMangager = FindObjectById<SessionManager>(vimClient.ServiceContent.SessionManager.Value);
-            if (SessionMangager == null) {
+            SessionManager sessionManager = FindObjectById<SessionManager>(vimClient.ServiceContent.SessionManager.Value);
+            if (sessionManager == null) {
                 return Resources.Messages.exceptionSessionMgr;
             }
 
             // Read the fqdn
-            OptionManager SettingsManager = FindObjectById<OptionManager>(vimClient.ServiceContent.Setting.Value);
-            if (SettingsManager == null) {
+            OptionManager settingsManager = FindObjectById<OptionManager>(vimClient.ServiceContent.Setting.Value);
+            if (settingsManager == null) {
                 return Resources.Messages.exceptionSettings;
             }
 
-            OptionValue fqdn = SettingsManager.Setting.FirstOrDefault(f => f.Key == "VirtualCenter.FQDN");
+            OptionValue fqdn = settingsManager.Setting.FirstOrDefault(f => f.Key == "VirtualCenter.FQDN");
             if (fqdn == null) {
                 return Resources.Messages.exceptionFQDN;
             }
 
             // A clone ticket lets the console open a session without sending the stored password.
-            string sessionTicket = SessionMangager.AcquireCloneTicket();
+            string sessionTicket = sessionManager.AcquireCloneTicket();
 
             // Read the certificate thumbprint
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(string.Format("https://{0}:{1}", _ip, _port));
@@ -675,7 +675,7 @@ namespace zenmerio.rdr.vmware
             }
         }
 
-        private void VirtualNetworkSelector(string netMoref, string netName, HostSystem hostMoref, ref VirtualDeviceConfigSpec nicspec, ref List<VirtualDeviceConfigSpec> speclist) 
+        private void VirtualNetworkSelector(string netMoref, string netName, HostSystem host, ref VirtualDeviceConfigSpec nicspec, ref List<VirtualDeviceConfigSpec> speclist) 
         {
             string toNetworkId, networkName;
 
@@ -721,8 +721,8 @@ namespace zenmerio.rdr.vmware
 
             // The target network must be visible to the VM's current host. If the host reports no
             // network list, this check is skipped.
-            if (hostMoref != null && hostMoref.Network != null && hostMoref.Network.All(a => a.Value != toNetworkId)) {
-                throw new Exception(string.Format(Resources.Messages.exceptionNotNetworkForHost, hostMoref.Name, networkName + " - " + toNetworkId));
+            if (host != null && host.Network != null && host.Network.All(a => a.Value != toNetworkId)) {
+                throw new Exception(string.Format(Resources.Messages.exceptionNotNetworkForHost, host.Name, networkName + " - " + toNetworkId));
             }
 
             if (speclist != null) { speclist.Add(nicspec); }
@@ -786,29 +786,29 @@ namespace zenmerio.rdr.vmware
 
         private GuestProgramSpec GetGuestProgram(ManagedObjectReference vmMoref, bool osIsWindows, string toolsPath, bool apcustom, string apcommand, string aparguments, NamePasswordAuthentication npAuthentication, GuestFileManager guestFileManager, out string tmpRemoteFile) 
         {
-            bool deployToolWin = true;
-            FileInfo toolscriptWin;
+            bool deployTool = true;
+            FileInfo localFile;
             if (apcustom) {
                 // For custom scripts that do not exist locally, apcommand is taken as a path that
                 // already exists in the guest and nothing is uploaded.
-                toolscriptWin = new FileInfo(Path.Combine(toolsPath, apcommand));
-                if (toolscriptWin.Exists) {
-                    tmpRemoteFile = guestFileManager.CreateTemporaryFileInGuest(vmMoref, npAuthentication, String.Empty, toolscriptWin.Name, String.Empty);
+                localFile = new FileInfo(Path.Combine(toolsPath, apcommand));
+                if (localFile.Exists) {
+                    tmpRemoteFile = guestFileManager.CreateTemporaryFileInGuest(vmMoref, npAuthentication, String.Empty, localFile.Name, String.Empty);
                 } else {
                     tmpRemoteFile = apcommand;
-                    deployToolWin = false;
+                    deployTool = false;
                 }
             } else {
                 tmpRemoteFile = guestFileManager.CreateTemporaryFileInGuest(vmMoref, npAuthentication, String.Empty, apcommand, String.Empty);
-                toolscriptWin = new FileInfo(Path.Combine(toolsPath, apcommand));
+                localFile = new FileInfo(Path.Combine(toolsPath, apcommand));
             }
 
             GuestFileAttributes guestFileAttributes = osIsWindows ? new GuestFileAttributes() : new GuestPosixFileAttributes();
 
-            if (deployToolWin) {
+            if (deployTool) {
                 // The host returns the transfer URL with "*" as its host, which is replaced by the
                 // address this wrapper connects to.
-                string url = guestFileManager.InitiateFileTransferToGuest(vmMoref, npAuthentication, tmpRemoteFile, guestFileAttributes, toolscriptWin.Length, true)
+                string url = guestFileManager.InitiateFileTransferToGuest(vmMoref, npAuthentication, tmpRemoteFile, guestFileAttributes, localFile.Length, true)
                                             .Replace(@"https://*", string.Format(@"https://{0}", _ip));
 
                 Logger.Information("     Copying " + apcommand + " to guestos " + tmpRemoteFile + "...");
@@ -832,12 +832,12 @@ namespace zenmerio.rdr.vmware
 
                 Logger.Information("     Copying " + zippath + " to guestos " + zipremotefile + "...");
 
-                toolscriptWin = new FileInfo(zippath);
-                string url = guestFileManager.InitiateFileTransferToGuest(vmMoref, npAuthentication, zipremotefile, guestFileAttributes, toolscriptWin.Length, true)
+                localFile = new FileInfo(zippath);
+                string url = guestFileManager.InitiateFileTransferToGuest(vmMoref, npAuthentication, zipremotefile, guestFileAttributes, localFile.Length, true)
                                             .Replace(@"https://*", string.Format(@"https://{0}", _ip));
                 Uri uriFile = new Uri(url);
                 RetryExecution(() => {
-                    using (MyWebClient client = new MyWebClient()) {
+                    using (TimeoutWebClient client = new TimeoutWebClient()) {
                         string uri = uriFile.GetComponents(UriComponents.AbsoluteUri, UriFormat.UriEscaped);
                         // Large archives get a one-hour timeout and unbuffered writes, and only
                         // one attempt.
@@ -853,7 +853,7 @@ namespace zenmerio.rdr.vmware
                 // -EncodedCommand expects Base64 of UTF-16LE text, which is why Encoding.Unicode
                 // is used. This avoids quoting problems with the path and arguments.
                 arguments = POWERSHELL_PARAMS + " \"" + Convert.ToBase64String(Encoding.Unicode.GetBytes($"{tmpRemoteFile} {aparguments}")) + "\"";
-                Logger.Information("     Running: -ExecutionPolicy ByPass -EncodedCommand" + " \"" + tmpRemoteFile + " " + aparguments + "\"");
+                Logger.Information("     Running: " + POWERSHELL_PARAMS + " \"" + tmpRemoteFile + " " + aparguments + "\"");
             } else {
                 if (apcustom) {
                     // With more than two whitespace-separated tokens, every occurrence of the
@@ -876,10 +876,10 @@ namespace zenmerio.rdr.vmware
         {
             // The script is expected to write "<temp file>.out" next to itself. The directory is
             // the temp path with its file name removed.
-            string tmpRemoteFileOut = tmpRemoteFile.Split(osIsWindows ? '\\' : '/').Last();
-            string path = tmpRemoteFile.Replace(tmpRemoteFileOut, "");
+            string tmpRemoteFileName = tmpRemoteFile.Split(osIsWindows ? '\\' : '/').Last();
+            string path = tmpRemoteFile.Replace(tmpRemoteFileName, "");
 
-            GuestListFileInfo file = guestFileManager.ListFilesInGuest(vmMoref, npAuthentication, path, 0, 50, tmpRemoteFileOut + ".out");
+            GuestListFileInfo file = guestFileManager.ListFilesInGuest(vmMoref, npAuthentication, path, 0, 50, tmpRemoteFileName + ".out");
 
             if ((file.Files != null) && (file.Files.Length != 0)) {
                 path = (osIsWindows) ? ((path.EndsWith("\\")) ? path : path + "\\") : ((path.EndsWith("/")) ? path : path + "/");
@@ -1012,14 +1012,14 @@ namespace zenmerio.rdr.vmware
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 ServicePointManager.Expect100Continue = false;
 
-                System.Threading.Tasks.Task connectionT = System.Threading.Tasks.Task.Factory.StartNew(() => {
+                System.Threading.Tasks.Task connectTask = System.Threading.Tasks.Task.Factory.StartNew(() => {
                     vimClient.Connect(String.Format("https://{0}/sdk", _ip.Trim()));
                 });
 
                 // Connect runs on a task so it can be abandoned after 60 s. On timeout the task is
                 // left running and its result is ignored.
-                connectionT.Wait(60000);
-                if (!connectionT.IsCompleted) {
+                connectTask.Wait(60000);
+                if (!connectTask.IsCompleted) {
                     throw new Exception(Resources.Messages.exceptionVimClientTimeout);
                 }
 
@@ -1145,12 +1145,12 @@ namespace zenmerio.rdr.vmware
             }
         }
 
-        private static void WaitForVirtualMachinePoweOn(VirtualMachine vm, int timeOutSec, bool fullCheck) 
+        private static void WaitForVirtualMachinePowerOn(VirtualMachine vm, int timeOutSec, bool fullCheck) 
         {
             try {
                 using (CancellationTokenSource source = new CancellationTokenSource()) {
                     CancellationToken ct = source.Token;
-                    System.Threading.Tasks.Task ev = System.Threading.Tasks.Task.Factory.StartNew(() => {
+                    System.Threading.Tasks.Task waitTask = System.Threading.Tasks.Task.Factory.StartNew(() => {
                         int retry = 3;
                         while (true) {
                             ct.ThrowIfCancellationRequested();
@@ -1178,10 +1178,10 @@ namespace zenmerio.rdr.vmware
 
                     // On timeout the token is cancelled and the background loop ends at its next
                     // check, which makes the wait below throw the timeout.
-                    bool completed = ev.Wait(timeOutSec * 1000);
+                    bool completed = waitTask.Wait(timeOutSec * 1000);
                     if (!completed) {
                         source.Cancel();
-                        ev.Wait();
+                        waitTask.Wait();
                     }
                 }
             }catch(AggregateException ae) {
@@ -1225,15 +1225,15 @@ namespace zenmerio.rdr.vmware
         /// WebClient exposes no timeout, so this subclass sets it on each request. Write buffering
         /// is turned off so a large upload is not held in memory first.
         /// </summary>
-        private class MyWebClient : WebClient {
+        private class TimeoutWebClient : WebClient {
             public int Timeout { get; set; }
 
             protected override WebRequest GetWebRequest(Uri uri) {
-                WebRequest lWebRequest = base.GetWebRequest(uri);
-                lWebRequest.Timeout = Timeout;
-                ((HttpWebRequest)lWebRequest).ReadWriteTimeout = Timeout;
-                ((HttpWebRequest)lWebRequest).AllowWriteStreamBuffering = false;
-                return lWebRequest;
+                WebRequest request = base.GetWebRequest(uri);
+                request.Timeout = Timeout;
+                ((HttpWebRequest)request).ReadWriteTimeout = Timeout;
+                ((HttpWebRequest)request).AllowWriteStreamBuffering = false;
+                return request;
             }
         }
 
