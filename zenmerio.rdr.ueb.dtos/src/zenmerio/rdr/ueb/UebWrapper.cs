@@ -45,14 +45,14 @@ namespace zenmerio.rdr.ueb
 
         public string GetMailFrom()
         {
-            HttpResponseMessage response = _httpClient.GetAsync(string.Format("/api/settings/?sid=1&showFlat")).Result;
+            HttpResponseMessage response = _httpClient.GetAsync("/api/settings/?sid=1&showFlat").Result;
             if (response.IsSuccessStatusCode)
             {
                 dynamic data = response.Content.ReadAsAsync<System.Dynamic.ExpandoObject>().Result;
-                var tmp = ((System.Collections.IEnumerable)data.data).Cast<dynamic>().Where(p => p.field == "ReportFrom").FirstOrDefault();
-                if (tmp != null)
+                var setting = ((System.Collections.IEnumerable)data.data).Cast<dynamic>().Where(p => p.field == "ReportFrom").FirstOrDefault();
+                if (setting != null)
                 {
-                    return tmp.value;
+                    return setting.value;
                 }
             }
             return null;
@@ -463,17 +463,17 @@ namespace zenmerio.rdr.ueb
             var ir = this.GetActiveIR();
             if (ir != null && ir.hv_ir != null)
             {
-                var ir_vmware = ir.hv_ir.FirstOrDefault(f => f.id == instanceId);
-                if (ir_vmware != null)
+                var ir_hv = ir.hv_ir.FirstOrDefault(f => f.id == instanceId);
+                if (ir_hv != null)
                 {
-                    if (ir_vmware.mode.ToLower() != "audit")
+                    if (ir_hv.mode.ToLower() != "audit")
                     {
                         throw new Exception(string.Format("The VM ({0}) IR is already started", vmName));
                     }
-                    return ir_vmware.moref;
+                    return ir_hv.moref;
                 }
             }
-            HttpResponseMessage response = _httpClient.PostAsync("api/restore/instant/?sid=" + 1, body, JsonFormatter).Result;
+            HttpResponseMessage response = _httpClient.PostAsync("api/restore/instant/?sid=1", body, JsonFormatter).Result;
             if (!response.IsSuccessStatusCode)
             {
                 var result = response.Content.ReadAsAsync<UEBRootResult>().Result;
@@ -504,12 +504,12 @@ namespace zenmerio.rdr.ueb
                             }
                             else if (ir_hv.status.ToLower() == "error")
                             {
-                                string sError = "Internal error IR";
+                                string errorMessage = "Internal error IR";
                                 if (!string.IsNullOrEmpty(ir_hv.comment))
                                 {
-                                    sError = ir_hv.comment;
+                                    errorMessage = ir_hv.comment;
                                 }
-                                throw new RDRException(sError);
+                                throw new RDRException(errorMessage);
                             }
 
                         }
@@ -595,7 +595,7 @@ namespace zenmerio.rdr.ueb
                 {
                     Method = HttpMethod.Delete,
                     Content = new StringContent(uebBody.ToJsonSerialized()),
-                    RequestUri = new Uri(_httpClient.BaseAddress + "api/virtual_clients/" + instanceId + "/?sid=" + 1)
+                    RequestUri = new Uri(_httpClient.BaseAddress + "api/virtual_clients/" + instanceId + "/?sid=1")
                 };
 
                 response = _httpClient.SendAsync(request).Result;
@@ -761,7 +761,7 @@ namespace zenmerio.rdr.ueb
         {
             try
             {
-                HttpResponseMessage response = _httpClient.GetAsync(string.Format("api/virtual_clients/?sid=1")).Result;
+                HttpResponseMessage response = _httpClient.GetAsync("api/virtual_clients/?sid=1").Result;
                 if (response.IsSuccessStatusCode)
                 {
                     var rslt = response.Content.ReadAsAsync<UebRootActiveIr>().Result;
