@@ -22,26 +22,26 @@ namespace zenmerio.rdr.common
                 return "0s";
             }
 
-            string formatt;
+            string formatted;
 
             if (toConvert.Days != 0)
             {
-                formatt = toConvert.Days + "d " + (toConvert.Hours != 0 ? toConvert.Hours + "h " : string.Empty);
+                formatted = toConvert.Days + "d " + (toConvert.Hours != 0 ? toConvert.Hours + "h " : string.Empty);
             }
             else if (toConvert.Hours != 0)
             {
-                formatt = toConvert.Hours + "h " + (toConvert.Minutes != 0 ? toConvert.Minutes + "m " : string.Empty);
+                formatted = toConvert.Hours + "h " + (toConvert.Minutes != 0 ? toConvert.Minutes + "m " : string.Empty);
             }
             else if (toConvert.Minutes != 0)
             {
-                formatt = toConvert.Minutes + "m " + (toConvert.Seconds != 0 ? toConvert.Seconds + "s" : string.Empty);
+                formatted = toConvert.Minutes + "m " + (toConvert.Seconds != 0 ? toConvert.Seconds + "s" : string.Empty);
             }
             else
             {
-                formatt = toConvert.Seconds + "s";
+                formatted = toConvert.Seconds + "s";
             }
 
-            return formatt;
+            return formatted;
         }
 
         /// <summary>
@@ -67,8 +67,7 @@ namespace zenmerio.rdr.common
 
                 var memoryStream = ((MemoryStream) objXmlTextWriter.BaseStream);
                 byte[] buffer = memoryStream.ToArray();
-                string strXml = Encoding.UTF8.GetString(buffer);
-                return strXml;
+                return Encoding.UTF8.GetString(buffer);
             }
         }
 

@@ -49,11 +49,11 @@ namespace zenmerio.rdr.common
             start.RedirectStandardInput = true;
 
             // The tool is not waited for; this method returns once the process has started.
-            using Process process1 = Process.Start(start);
-            if (process1 != null)
-                Logger.Information(string.Format("Started elkcollect.exe: {1} {2} (pid: {0})", process1.Id, start.FileName, start.Arguments));
+            using Process process = Process.Start(start);
+            if (process != null)
+                Logger.Information(string.Format("Started elkcollect.exe: {1} {2} (pid: {0})", process.Id, start.FileName, start.Arguments));
             else
-                Logger.Information(string.Format("Error starting elkcollect.exe"));
+                Logger.Information("Error starting elkcollect.exe");
         }
 
         private static string GetElkTempDir()
@@ -90,7 +90,7 @@ namespace zenmerio.rdr.common
                 {
                     // Each non-blank line overwrites output, so only the last one reaches the
                     // deserializer.
-                    if (e.Data != null && !string.IsNullOrEmpty(e.Data) && !string.IsNullOrWhiteSpace(e.Data))
+                    if (!string.IsNullOrWhiteSpace(e.Data))
                     {
                         output = e.Data;
                     }

@@ -11,10 +11,6 @@ namespace zenmerio.rdr.common
 
         public static string FileName { get; private set; }
 
-        static Logger()
-        {
-        }
-
         /// <summary>
         /// Must be called before any other method: until then _logger is null and every logging
         /// call throws NullReferenceException.
