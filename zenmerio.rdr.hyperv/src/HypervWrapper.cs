@@ -224,7 +224,7 @@ namespace zenmerio.rdr.hyperv
             Guid guid;
             Guid.TryParse(result, out guid);
             if (guid == Guid.Empty)
-                throw new Exception($"{result}");
+                throw new Exception(result);
 
             return guid;
         }
